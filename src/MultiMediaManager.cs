@@ -206,3 +206,14 @@ public class MultiMediaManager : MonoBehaviour
         _imageDisplay.gameObject.SetActive(false);
     }
 }
+
+/// <summary>
+/// The int that the media toggles pass to SetMediaType.
+/// </summary>
+public enum MediaType
+{
+    Video_hands,
+    Video_mouth,
+    Spelling,
+    Image
+}

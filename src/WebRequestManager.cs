@@ -38,6 +38,13 @@ public class Package
     public string updated_at;
 }
 
+/// <summary>
+/// HTTP method of a request; its name is sent as the method.
+/// </summary>
+public enum RequestType
+{
+    GET
+}
 
 public class WebRequestManager : MonoBehaviour
 {
