@@ -170,9 +170,8 @@ public class AddWordController : MonoBehaviour
         {
             extension = Path.GetExtension(_mouthVideoPath); // eg ".mp4"
             
-            // The extension already has its leading dot, so this name ends with two dots, e.g.
-            // "cat_<id>_mouth..mp4".
-            var mouthVideoPath = word + "_" + id + "_mouth." + extension;
+            // The extension already has its leading dot, e.g. "cat_<id>_mouth.mp4".
+            var mouthVideoPath = word + "_" + id + "_mouth" + extension;
             
             var newMouthVideoPath = PackageManager.Instance.GetLocalWordAssetsPath(mouthVideoPath);
             

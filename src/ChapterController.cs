@@ -29,7 +29,7 @@ public class ChapterController : MonoBehaviour
 
         if(string.IsNullOrEmpty(videoUrl) && string.IsNullOrEmpty(chapterText) && !string.IsNullOrEmpty(spriteUrl)) {
             _onlyImageChapter.gameObject.SetActive(true);
-            var sprite = Helper.LoadSprite(Path.Combine(PackageManager.Instance.CurrentPackage, "assets", "stories", spriteUrl));
+            var sprite = Helper.LoadSprite(PackageManager.Instance.GetStoriesPath(spriteUrl));
 
             // When loading fails, the image keeps whatever sprite it showed before.
             if (sprite != null) {
@@ -57,7 +57,7 @@ public class ChapterController : MonoBehaviour
             _chapterImageContainer.SetActive(false);
         } else {
             _chapterImageContainer.SetActive(true);
-            var sprite = Helper.LoadSprite(Path.Combine(PackageManager.Instance.CurrentPackage, "assets", "stories", spriteUrl));
+            var sprite = Helper.LoadSprite(PackageManager.Instance.GetStoriesPath(spriteUrl));
 
             if (sprite != null) {
                 _chapterImage.sprite = sprite;

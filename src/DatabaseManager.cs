@@ -1100,6 +1100,8 @@ public class DatabaseManager : MonoBehaviour
             updatedPhrase.id
         );
 
+        updatedPhrase.is_local = 1;
+
         // Update the in-memory phrase data
         _phrasesData.Remove(currentPhrase);
         _phrasesData.Add(updatedPhrase);

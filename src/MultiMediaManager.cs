@@ -65,10 +65,9 @@ public class MultiMediaManager : MonoBehaviour
         if (_spellingCoroutine != null)
         {
             StopCoroutine(_spellingCoroutine);
-            // The image is hidden only when spelling has run, so a shown word picture stays up
-            // when a video starts.
-            _imageDisplay.gameObject.SetActive(false);
         }
+        // The picture (a spelled letter or the word's image) is hidden whenever the media stop.
+        _imageDisplay.gameObject.SetActive(false);
     }
 
     public void PlayMedia()
