@@ -130,6 +130,7 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+        public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
 
         public bool TryGetComponent<T>(out T component)
         {
@@ -229,7 +230,7 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         [SerializeField] bool m_Enabled = true;
-        internal bool awoken, enableCalled, started;
+        internal bool awoken, enableCalled, startCalled;
 
         public bool enabled
         {
@@ -358,7 +359,7 @@ namespace UnityEngine
             Time.time += deltaTime;
 
             RunStarts();
-            foreach (var b in LiveBehaviours().Where(b => b.enableCalled && b.started).ToList())
+            foreach (var b in LiveBehaviours().Where(b => b.enableCalled && b.startCalled).ToList())
             {
                 if (b.enableCalled && !b.destroyed) Call(b, "Update");
             }
@@ -375,12 +376,12 @@ namespace UnityEngine
         {
             for (int pass = 0; pass < 10; pass++)
             {
-                var pending = LiveBehaviours().Where(b => b.enableCalled && !b.started).ToList();
+                var pending = LiveBehaviours().Where(b => b.enableCalled && !b.startCalled).ToList();
                 if (pending.Count == 0) return;
                 foreach (var b in pending)
                 {
-                    if (b.started || !b.enableCalled) continue;
-                    b.started = true;
+                    if (b.startCalled || !b.enableCalled) continue;
+                    b.startCalled = true;
                     var result = Call(b, "Start");
                     if (result is IEnumerator routine && b is MonoBehaviour mb) mb.StartCoroutine(routine);
                 }

@@ -174,8 +174,8 @@ namespace UnityEngine.Localization.Components
 
         public void RefreshString()
         {
-            var handle = m_StringReference?.GetLocalizedStringAsync();
-            if (handle == null) return;
+            if (m_StringReference?.TableReference == null || m_StringReference.TableEntryReference == null) return;
+            var handle = m_StringReference.GetLocalizedStringAsync();
             if (handle.Status == AsyncOperationStatus.Succeeded) m_UpdateString.Invoke(handle.Result);
             else Debug.LogWarning($"No translation of {m_StringReference.TableReference}/{m_StringReference.TableEntryReference} for {LocalizationSettings.SelectedLocale}");
         }

@@ -16,7 +16,7 @@ namespace UnityEngine
         public static void Log(object message) => Application.Emit(message?.ToString(), LogType.Log);
         public static void LogWarning(object message) => Application.Emit(message?.ToString(), LogType.Warning);
         public static void LogError(object message) => Application.Emit(message?.ToString(), LogType.Error);
-        public static void LogException(Exception exception) => Application.Emit(exception.GetType().Name + ": " + exception.Message, LogType.Exception);
+        public static void LogException(Exception exception) => Application.Emit(exception.GetType().Name + ": " + exception.Message.Split('\n')[0].Trim(), LogType.Exception);
     }
 
     public static class Application
