@@ -32,7 +32,9 @@ namespace Player
             Directory.CreateDirectory(Application.persistentDataPath);
             Scenes.Register(serverUrl);
             SceneManager.LoadScene("Boot");
-            Engine.Step(0f);
+            // Boot loads "Main Menu" from its Start; the menu starts on the frame after, and the
+            // language list fills one frame later.
+            for (int i = 0; i < 5; i++) Engine.Step(0f);
         }
 
         /// <summary>Runs frames of game time without waiting in real time (tests use it).</summary>
