@@ -89,7 +89,7 @@ namespace Tests
         public void Do(string command)
         {
             var output = Session.Execute(command);
-            Assert.True(output.Length == 0 || command == "show", output);
+            Assert.True(output.Length == 0 || command == "show", output + "\nlog:\n" + string.Join("\n", Log.TakeLast(8)));
             Session.Run(0.1f);
         }
 
@@ -117,6 +117,7 @@ namespace Tests
             ListPackages();
             Do($"click {Row(country)}/_downloadButton");
             Until(() => !Active("Canvas/_loadingWindow"));
+            Run(0.1f);
         }
 
         public void Enter()

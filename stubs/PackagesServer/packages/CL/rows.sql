@@ -61,13 +61,13 @@ INSERT INTO WordCategories (id, word_id, category_id, original_id) VALUES (9, 12
 
 INSERT INTO Phrases (id, name, video, original_id) VALUES (1, 'El gato y el perro', 'el_gato_y_el_perro.mp4', 1);
 INSERT INTO Phrases (id, name, video, original_id) VALUES (2, 'Mi mamá toma café', 'mi_mama_toma_cafe.mp4', 2);
-INSERT INTO Phrases (id, name, video, original_id) VALUES (3, 'Buenos días, papá', 'buenos_dias_papa.mp4', 3);
+INSERT INTO Phrases (id, name, video, original_id) VALUES (3, 'Buenos días, mamá', 'buenos_dias_mama.mp4', 3);
 INSERT INTO WordPhrases (id, word_id, phrase_id, original_id) VALUES (1, 5, 1, 1);
 INSERT INTO WordPhrases (id, word_id, phrase_id, original_id) VALUES (2, 6, 1, 2);
 INSERT INTO WordPhrases (id, word_id, phrase_id, original_id) VALUES (3, 7, 2, 3);
 INSERT INTO WordPhrases (id, word_id, phrase_id, original_id) VALUES (4, 4, 2, 4);
 INSERT INTO WordPhrases (id, word_id, phrase_id, original_id) VALUES (5, 10, 3, 5);
-INSERT INTO WordPhrases (id, word_id, phrase_id, original_id) VALUES (6, 8, 3, 6);
+INSERT INTO WordPhrases (id, word_id, phrase_id, original_id) VALUES (6, 7, 3, 6);
 
 INSERT INTO stories (id, name, original_id) VALUES (1, 'El sol y la luna', 1);
 INSERT INTO chapters (id, number, text, image, video, storie_id, original_id) VALUES (1, 1, NULL, 'cuento_1.png', NULL, 1, 1);
