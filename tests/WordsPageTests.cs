@@ -193,7 +193,8 @@ namespace Tests
             var animals = db.GetAllCategoryItems().Single(c => c.name == "Animales");
             db.SetFilterByCategoryEnable(true);
             foreach (var c in db.GetAllCategoryItems()) db.SetCategoryFilter(c.id, c == animals);
-            Assert.Equal(new[] { "gato", "perro" }, db.SearchWords("").Count == 0 ? db.SearchFilteredWords("g").Concat(db.SearchFilteredWords("p")).Select(w => w.name) : null);
+            Assert.Equal(new[] { "gato" }, db.SearchWords("g").Select(w => w.name));
+            Assert.Equal(new[] { "perro" }, db.SearchWords("p").Select(w => w.name));
             Assert.Empty(db.SearchWords("casa"));
             Assert.Contains(db.GetRandomWord().name, new[] { "gato", "perro" });
             db.SetLetterFilter("p", false);
