@@ -105,6 +105,7 @@ namespace Tests
             Assert.Equal(0, dropdown.value);
             Assert.True(game.Get<Button>("Canvas/_enterButton").interactable);
             Assert.False(game.Active("Canvas/_availablePackagesWindow"));
+            Assert.Matches(@"^\d+%$", game.Text("Canvas/_loadingWindow/_progressText"));
         }
 
         [Fact]

@@ -44,7 +44,7 @@ namespace UnityEngine.Events
             var copy = (UnityEventBase)Activator.CreateInstance(GetType());
             copy._persistent = _persistent.Select(p => new PersistentCall
             {
-                target = map.TryGetValue(p.target, out var t) ? t : p.target,
+                target = Cloner.Remap(p.target, map),
                 method = p.method,
                 argument = p.argument,
                 dynamic = p.dynamic,
