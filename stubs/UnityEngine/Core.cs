@@ -149,10 +149,8 @@ namespace UnityEngine
         public GameObject gameObject => owner;
         public Transform transform => owner.transform;
         public override string name { get => owner.name; set => owner.name = value; }
-        public string tag => owner.tag;
 
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
 
         /// <summary>Self first, then active children, depth first.</summary>
@@ -190,9 +188,6 @@ namespace UnityEngine
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root => _parent == null ? this : _parent.root;
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-
-        public void SetParent(Transform newParent, bool worldPositionStays) => SetParent(newParent);
 
         public void SetParent(Transform newParent)
         {
@@ -320,7 +315,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float unscaledTime => time;
-        public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
@@ -355,7 +349,6 @@ namespace UnityEngine
         public static void Step(float deltaTime)
         {
             Time.frameCount++;
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
 
             RunStarts();

@@ -33,10 +33,6 @@ namespace UnityEngine.Events
         public void AddDynamicPersistentListener(Object target, string method) =>
             _persistent.Add(new PersistentCall { target = target, method = method, dynamic = true });
 
-        public int GetPersistentEventCount() => _persistent.Count;
-        public string GetPersistentMethodName(int index) => _persistent[index].method;
-        public Object GetPersistentTarget(int index) => _persistent[index].target;
-
         public void RemoveAllListeners() => runtime.Clear();
 
         internal UnityEventBase CloneFor(Dictionary<Object, Object> map)

@@ -217,12 +217,11 @@ namespace UnityEngine.Networking
     {
         readonly UnityWebRequest _request;
         internal UnityWebRequestAsyncOperation(UnityWebRequest request) { _request = request; }
-        public UnityWebRequest webRequest => _request;
         public override bool isDone => _request.isDone;
     }
 
     /// <summary>Real HTTP through HttpClient, on a worker; the frame loop polls isDone.</summary>
-    public class UnityWebRequest : IDisposable
+    public class UnityWebRequest
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
@@ -238,7 +237,6 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public long responseCode { get; private set; }
         public bool isDone => _done;
         public ulong downloadedBytes => (ulong)Interlocked.Read(ref _downloaded);
 
@@ -267,7 +265,6 @@ namespace UnityEngine.Networking
                     if (!message.Headers.TryAddWithoutValidation(h.Key, h.Value)) message.Content?.Headers.TryAddWithoutValidation(h.Key, h.Value);
                 }
                 using var response = await Client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead);
-                responseCode = (long)response.StatusCode;
                 using var stream = await response.Content.ReadAsStreamAsync();
                 var body = new MemoryStream();
                 var buffer = new byte[8192];
@@ -295,8 +292,6 @@ namespace UnityEngine.Networking
                 _done = true;
             }
         }
-
-        public void Dispose() { }
     }
 }
 

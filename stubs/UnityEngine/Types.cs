@@ -60,7 +60,6 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : defaultValue;
         public static void SetString(string key, string value) => Values[key] = JsonSerializer.SerializeToElement(value);
         public static void SetInt(string key, int value) => Values[key] = JsonSerializer.SerializeToElement(value);
-        public static void DeleteAll() => Values.Clear();
 
         public static void Save()
         {

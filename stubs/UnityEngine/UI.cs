@@ -240,7 +240,6 @@ namespace TMPro
 
         public List<OptionData> options { get => m_Options; set => m_Options = value; }
         public RectTransform template { get => m_Template; set => m_Template = value; }
-        public bool IsExpanded => _list != null;
 
         /// <summary>Clamps to the options; raises onValueChanged only when the value changes.</summary>
         public int value
