@@ -190,7 +190,7 @@ namespace Player
             var feedbackImage = Image("_feedbackImage", game, false);
             game.AddComponent<CompleteTheWord>().With("_wordsPage", manager).With("_wordText", Text("_wordText", game))
                 .With("_feedbackImage", feedbackImage).With("_correctFeedbackSprite", Blank(64, 64)).With("_wrongFeedbackSprite", Blank(64, 65))
-                .With("_feedbackText", Text("_feedbackText", game));
+                .With("_feedbackText", Text("_feedbackText", feedbackImage.gameObject));
             var complete = game.GetComponent<CompleteTheWord>();
             string[] modes = { "InitialLetterButton", "RandomLetterButton", "AllLettersButton", "LetterByLetterButton" };
             for (int i = 0; i < modes.Length; i++) Button(modes[i], game, complete, nameof(CompleteTheWord.ChangeMode), i);

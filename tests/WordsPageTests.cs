@@ -16,6 +16,7 @@ namespace Tests
         const string Letters = Filter + "/Letters/Viewport/_letterScrollViewContent";
         const string Media = Game.Words + "/MultiMedia";
         const string CompletePanel = Game.Words + "/_completeTheWordPanel";
+        const string Feedback = CompletePanel + "/_feedbackImage/_feedbackText";
 
         readonly ServerFixture _server;
         public WordsPageTests(ServerFixture server) { _server = server; }
@@ -278,20 +279,22 @@ namespace Tests
             Assert.Equal("<color=#e65965>_</color> r b o l", game.Text(CompletePanel + "/_wordText"));
             Letter(game, "a");
             Assert.Equal("á r b o l", game.Text(CompletePanel + "/_wordText"));
-            Assert.Contains(game.Text(CompletePanel + "/_feedbackText"), new[] { "¡Bravo!", "¡Excelente!", "¡Muy bien!" });
+            Assert.Contains(game.Text(Feedback), new[] { "¡Bravo!", "¡Excelente!", "¡Muy bien!" });
+            Assert.True(game.Active(Feedback));
 
             game.Do($"click {CompletePanel}/AllLettersButton");
+            Assert.False(game.Active(Feedback));
             Letter(game, "a");
             Letter(game, "r");
             Assert.Equal("á r <color=#e65965>_</color> _ _", game.Text(CompletePanel + "/_wordText"));
             Letter(game, "x");
-            Assert.Contains(game.Text(CompletePanel + "/_feedbackText"), new[] { "¡Otra vez!", "Inténtalo de nuevo", "Sigue intentando" });
+            Assert.Contains(game.Text(Feedback), new[] { "¡Otra vez!", "Inténtalo de nuevo", "Sigue intentando" });
             Letter(game, "x");
             Letter(game, "x");
             Assert.Equal("á r b o l", game.Text(CompletePanel + "/_wordText"));
-            Assert.Equal("Esta es la respuesta correcta", game.Text(CompletePanel + "/_feedbackText"));
+            Assert.Equal("Esta es la respuesta correcta", game.Text(Feedback));
             Letter(game, "b");
-            Assert.Equal("Esta es la respuesta correcta", game.Text(CompletePanel + "/_feedbackText"));
+            Assert.Equal("Esta es la respuesta correcta", game.Text(Feedback));
 
             game.Do($"click {Game.Presenting.Replace("_presentingWordsPanel", "_completeTheWordPanel")}/PresentationModeButton");
             Assert.True(game.Active(Game.Presenting));
