@@ -447,13 +447,15 @@ public class MainMenuManager : MonoBehaviour
                     if (success)
                     {
                         // Local link rows still carry the old local word id; moving them to the
-                        // new id keeps them attached when the links are merged later. For example
-                        // local word 7 inserted as 153 turns every word_id 7 into 153.
+                        // new id keeps them attached when the links are merged later. The new id
+                        // is written negated, which no local row has, so the next word's remap
+                        // cannot move these links again. For example local word 7 inserted as 153
+                        // turns every word_id 7 into -153.
                         sqlQuery = "UPDATE WordCategories SET word_id = ? WHERE word_id = ?";
-                        _localDB.Execute(sqlQuery, newWord.id, word.id);
+                        _localDB.Execute(sqlQuery, -newWord.id, word.id);
 
                         sqlQuery = "UPDATE WordPhrases SET word_id = ? WHERE word_id = ?";
-                        _localDB.Execute(sqlQuery, newWord.id, word.id);
+                        _localDB.Execute(sqlQuery, -newWord.id, word.id);
                     }
                 }
                 else // Update word
@@ -492,7 +494,7 @@ public class MainMenuManager : MonoBehaviour
                     if (success)
                     {
                         sqlQuery = "UPDATE WordCategories SET category_id = ? WHERE category_id = ?";
-                        _localDB.Execute(sqlQuery, newCategory.id, category.id);
+                        _localDB.Execute(sqlQuery, -newCategory.id, category.id);
                     }
                 }
                 else // Update category
@@ -531,13 +533,14 @@ public class MainMenuManager : MonoBehaviour
                     if (success)
                     {
                         sqlQuery = "UPDATE WordPhrases SET phrase_id = ? WHERE phrase_id = ?";
-                        _localDB.Execute(sqlQuery, newPhrase.id, phrase.id);
+                        _localDB.Execute(sqlQuery, -newPhrase.id, phrase.id);
                     }
                 }
                 else // Update phrase
                 {
                     string sqlQuery = "UPDATE Phrases SET name = ?, video = ?, is_delete = ?, additional_information = ?, createdAt = ?, updatedAt = ? WHERE original_id = ?";
                     _newDB.Execute(sqlQuery, phrase.name, phrase.video, phrase.is_delete, phrase.additional_information, phrase.createdAt, phrase.updatedAt, phrase.original_id);
+                    _newDB.Execute("UPDATE Phrases SET is_local = ? WHERE original_id = ?", phrase.is_local, phrase.original_id);
                 }
             }
 
@@ -576,14 +579,14 @@ public class MainMenuManager : MonoBehaviour
 
                 bool success;
 
-                // The link is looked up in the local database first, then in the new one, because
-                // an earlier remap may already have moved its word_id to an id that only exists in
-                // the new database.
-                WordData word = _localDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", wordCategory.word_id);
-                CategoryItem category = _localDB.QueryFirstRecord<CategoryItem>(out success, "SELECT * FROM Categories WHERE id = ?", wordCategory.category_id);
+                // A negative id was written by a remap above and is the negated id of a row
+                // inserted into the new database, so it is looked up there; any other id is a
+                // local row.
+                WordData word = wordCategory.word_id < 0 ? null : _localDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", wordCategory.word_id);
+                CategoryItem category = wordCategory.category_id < 0 ? null : _localDB.QueryFirstRecord<CategoryItem>(out success, "SELECT * FROM Categories WHERE id = ?", wordCategory.category_id);
 
-                if (word == null) word = _newDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", wordCategory.word_id);
-                if (category == null) category = _newDB.QueryFirstRecord<CategoryItem>(out success, "SELECT * FROM Categories WHERE id = ?", wordCategory.category_id);
+                if (word == null) word = _newDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", -wordCategory.word_id);
+                if (category == null) category = _newDB.QueryFirstRecord<CategoryItem>(out success, "SELECT * FROM Categories WHERE id = ?", -wordCategory.category_id);
 
                 if (word == null || category == null)
                 {
@@ -595,11 +598,11 @@ public class MainMenuManager : MonoBehaviour
                 int resolvedCategoryId = -1;
 
                 // A word with original_id 0 was inserted above and the link already holds its new
-                // id; a server word must be found again by original_id, since its id in the new
-                // download can differ.
+                // id, negated; a server word must be found again by original_id, since its id in
+                // the new download can differ.
                 if (word.original_id == 0)
                 {
-                    resolvedWordId = wordCategory.word_id;
+                    resolvedWordId = -wordCategory.word_id;
                 }
                 else
                 {
@@ -615,7 +618,7 @@ public class MainMenuManager : MonoBehaviour
 
                 if (category.original_id == 0)
                 {
-                    resolvedCategoryId = wordCategory.category_id;
+                    resolvedCategoryId = -wordCategory.category_id;
                 }
                 else
                 {
@@ -657,11 +660,11 @@ public class MainMenuManager : MonoBehaviour
 
                 bool success;
 
-                WordData word = _localDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", wordPhrase.word_id);
-                PhraseData phrase = _localDB.QueryFirstRecord<PhraseData>(out success, "SELECT * FROM Phrases WHERE id = ?", wordPhrase.phrase_id);
+                WordData word = wordPhrase.word_id < 0 ? null : _localDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", wordPhrase.word_id);
+                PhraseData phrase = wordPhrase.phrase_id < 0 ? null : _localDB.QueryFirstRecord<PhraseData>(out success, "SELECT * FROM Phrases WHERE id = ?", wordPhrase.phrase_id);
 
-                if (word == null) word = _newDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", wordPhrase.word_id);
-                if (phrase == null) phrase = _newDB.QueryFirstRecord<PhraseData>(out success, "SELECT * FROM Phrases WHERE id = ?", wordPhrase.phrase_id);
+                if (word == null) word = _newDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", -wordPhrase.word_id);
+                if (phrase == null) phrase = _newDB.QueryFirstRecord<PhraseData>(out success, "SELECT * FROM Phrases WHERE id = ?", -wordPhrase.phrase_id);
 
                 if (word == null || phrase == null)
                 {
@@ -674,7 +677,7 @@ public class MainMenuManager : MonoBehaviour
 
                 if (word.original_id == 0)
                 {
-                    resolvedWordId = wordPhrase.word_id;
+                    resolvedWordId = -wordPhrase.word_id;
                 }
                 else
                 {
@@ -690,7 +693,7 @@ public class MainMenuManager : MonoBehaviour
 
                 if (phrase.original_id == 0)
                 {
-                    resolvedPhraseId = wordPhrase.phrase_id;
+                    resolvedPhraseId = -wordPhrase.phrase_id;
                 }
                 else
                 {

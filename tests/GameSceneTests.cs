@@ -51,6 +51,13 @@ namespace Tests
             db.AssociateWordToCategory(sapo, animals);
             var phrase = db.AddNewPhrase(new PhraseData { name = "El sapo salta", video = "sapo.mp4", is_local = 1 });
             db.AssociateWordToPhrase(sapo, phrase);
+            var rana = new WordData { name = "rana", image = "rana.png", video_hands = "rana_hands.mp4", is_local = 1, createdAt = System.DateTime.Now, updatedAt = System.DateTime.Now };
+            db.AddNewWord(rana);
+            db.AssociateWordToCategory(rana, db.GetAllCategoryItems().Single(c => c.name == "Familia"));
+            db.AssociateWordToPhrase(rana, db.AddNewPhrase(new PhraseData { name = "La rana nada", video = "rana.mp4", is_local = 1 }));
+            var edited = db.GetAllPhrases().Single(p => p.name == "El gato y el perro");
+            edited.name = "El gato y el ratón";
+            db.UpdatePhrase(edited);
             var gato = db.SearchWords("gato").Single();
             gato.name = "gatito";
             db.UpdateWord(gato);
@@ -62,7 +69,9 @@ namespace Tests
             var original = File.ReadAllText(rows);
             try
             {
-                File.AppendAllText(rows, "INSERT INTO Words (id, name, image, video_hands, original_id) VALUES (13, 'zorro', 'zorro.png', 'zorro_hands.mp4', 13);\n");
+                File.AppendAllText(rows, "INSERT INTO Words (id, name, image, video_hands, original_id) VALUES (13, 'zorro', 'zorro.png', 'zorro_hands.mp4', 13);\n"
+                    + "INSERT INTO Phrases (id, name, video, original_id) VALUES (4, 'El zorro corre', 'el_zorro_corre.mp4', 4);\n"
+                    + "INSERT INTO Categories (id, name, image, original_id) VALUES (4, 'Comida', 'comida.png', 4);\n");
                 _server.SetVersion("CL", "1.1.0");
                 game.ListPackages();
                 game.Do($"click {game.Row("Chile")}/_downloadButton");
@@ -80,8 +89,13 @@ namespace Tests
             Assert.Equal(new[] { "zorro" }, db.SearchWords("zo").Select(w => w.name));
             var merged = db.SearchWords("sapo").Single();
             Assert.Equal(14, merged.id);
-            Assert.Contains(db.GetWordsFromCategory(db.GetAllCategoryItems().Single(c => c.name == "Animales")), w => w.name == "sapo");
+            var animalWords = db.GetWordsFromCategory(db.GetAllCategoryItems().Single(c => c.name == "Animales")).Select(w => w.name);
+            Assert.Contains("sapo", animalWords);
+            Assert.DoesNotContain("rana", animalWords);
+            Assert.Equal(new[] { "rana" }, db.GetWordsFromCategory(db.GetAllCategoryItems().Single(c => c.name == "Familia")).Select(w => w.name).Where(n => n == "rana" || n == "sapo"));
             Assert.Equal(new[] { "sapo" }, db.GetWordsFromPhrase(db.GetAllPhrases().Single(p => p.name == "El sapo salta")).Select(w => w.name));
+            Assert.Equal(new[] { "rana" }, db.GetWordsFromPhrase(db.GetAllPhrases().Single(p => p.name == "La rana nada")).Select(w => w.name));
+            Assert.Equal(1, db.GetAllPhrases().Single(p => p.name == "El gato y el ratón").is_local);
             Assert.Equal(new[] { "gatito" }, db.SearchWords("gat").Select(w => w.name));
             Assert.Empty(db.SearchWords("luna"));
             Assert.DoesNotContain(db.GetWordsFromCategory(db.GetAllCategoryItems().Single(c => c.name == "Naturaleza")), w => w.name == "sol");
