@@ -25,7 +25,7 @@ public class PhrasesController : MonoBehaviour
     /// </summary>
     public void SetPhrases(List<PhraseData> phrases)
     {
-        _currentPhrases = phrases;
+        _currentPhrases = new List<PhraseData>(phrases);
         _currentPhraseIndex = 0;
 
         _phrasesPanel.SetActive(true);

@@ -260,6 +260,10 @@ namespace Tests
             game.Do($"click {panel}/_nextPhraseButton");
             Assert.Equal("Buenos días, mamá", game.Text(panel + "/_phraseText"));
             Assert.False(game.Active(panel + "/_nextPhraseButton"));
+            game.Do("deselect");
+            Letter(game, "s");
+            Assert.Equal("sol", Shown(game));
+            Assert.Equal("Buenos días, mamá", game.Text(panel + "/_phraseText"));
             game.Do($"click {panel}/_previousPhraseButton");
             Assert.Equal("Mi mamá toma café", game.Text(panel + "/_phraseText"));
             game.Do($"click {panel}/ClosePhrasesButton");
