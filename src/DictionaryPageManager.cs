@@ -251,7 +251,7 @@ public class DictionaryPageManager : MonoBehaviour
 
             // The first word added is turned on, which raises its toggle event and loads its video
             // at once.
-            if (_wordToggleGroup.AnyTogglesOn() == false)
+            if (word == words[0])
             {
                 newWordUI.GetComponent<Toggle>().isOn = true;
             }

@@ -139,6 +139,9 @@ namespace Tests
             Assert.Equal(new[] { "café", "casa" }, game.Children(WordList).Select(p => game.Text(p + "/Text")));
             Assert.True(game.Get<Toggle>(game.Children(WordList).First()).isOn);
             Assert.EndsWith("cafe_hands.mp4", game.Get<VideoPlayer>(Dictionary + "/_dynamicVideoDisplay").url);
+            game.Do($"toggle {letters[5]}");
+            Assert.True(game.Get<Toggle>(game.Children(WordList).Single()).isOn);
+            Assert.EndsWith("mama_hands.mp4", game.Get<VideoPlayer>(Dictionary + "/_dynamicVideoDisplay").url);
 
             game.Do($"click {Dictionary}/CategoryModeButton");
             var categories = game.Children(FilterZone).ToList();
