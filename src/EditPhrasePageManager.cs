@@ -492,8 +492,9 @@ public class EditPhrasePageManager : MonoBehaviour
 
             _phrasesDropdown.value = selectedPhraseIndex;
 
-            //If there are no phrases yet the dropdown does not call the OnPhraseSelected method, so we need to call it manually
-            if (_phrasesItems.Count == 1)
+            // ClearOptions left the value at 0 without an event, so selecting index 0, such as the
+            // only phrase or one that sorts first, does not call OnPhraseSelected; it is called here.
+            if (selectedPhraseIndex == 0)
             {
                 OnPhraseSelected(0);
             }

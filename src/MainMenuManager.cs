@@ -279,6 +279,9 @@ public class MainMenuManager : MonoBehaviour
         {
             _packageDropdown.AddOptions(options);
             _packageDropdown.value = dropdownValue;
+            // ClearOptions left the value at 0 without an event, so index 0 raises it here and the
+            // selection is saved wherever the package sorts.
+            if (dropdownValue == 0) _packageDropdown.onValueChanged.Invoke(0);
             return;
         }
         

@@ -87,7 +87,7 @@ namespace Tests
             game.Do("click Canvas/Tabs/EditPhrasesTab");
             game.Do($"click {Phrases}/AddPhraseButton");
             var panel = "Canvas/AddPhrasePanel(Clone)";
-            game.Do($"type {panel}/_nameInputField El sol sale");
+            game.Do($"type {panel}/_nameInputField Adiós sol");
             Assert.False(game.Get<Button>(panel + "/_addPhraseButton").interactable);
             game.Do($"click {panel}/UploadVideoButton");
             game.Do("file " + Asset("words/sol_hands.mp4"));
@@ -99,11 +99,14 @@ namespace Tests
 
             Assert.Null(game.Find(panel));
             var dropdown = game.Get<TMP_Dropdown>(Phrases + "/_phrasesDropdown");
-            Assert.Equal("El sol sale", dropdown.options[dropdown.value].text);
+            Assert.Equal("Adiós sol", dropdown.options[dropdown.value].text);
+            Assert.Equal("Adiós sol", game.Get<TMP_InputField>(Phrases + "/_phraseNameInputField").text);
             Assert.Equal(new[] { "sol" }, Names(game, Phrases + "/AssociatedWords/Viewport/_associatedWordsScrollViewContent"));
             Assert.Equal("Frase agregada", game.Text(Phrases + "/_feedbackImage/_feedbackText"));
-            Assert.Single(Directory.GetFiles(Local(game, "phrases"), "El_sol_sale_*_video.mp4"));
-            Assert.Equal(new[] { "El sol sale" }, DatabaseManager.Instance.GetPhrasesFromWord(DatabaseManager.Instance.SearchWords("sol").Single()).Select(p => p.name));
+            Assert.Single(Directory.GetFiles(Local(game, "phrases"), "Adiós_sol_*_video.mp4"));
+            Assert.Equal(new[] { "Adiós sol" }, DatabaseManager.Instance.GetPhrasesFromWord(DatabaseManager.Instance.SearchWords("sol").Single()).Select(p => p.name));
+            game.Do("key m");
+            Assert.Null(game.Find("WordItem(Clone)"));
         }
 
         // J18

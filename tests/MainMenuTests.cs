@@ -95,8 +95,17 @@ namespace Tests
         public void DownloadExtractsRecordsAndSelectsThePackage()
         {
             using var game = new Game(_server);
-            game.Download("Peru");
             game.Download("Chile");
+            game.Download("Peru");
+            _server.SetVersion("CL", "1.1.0");
+            try
+            {
+                game.Download("Chile");
+            }
+            finally
+            {
+                _server.SetVersion("CL", "1.0.0");
+            }
             Assert.True(File.Exists(Path.Combine(game.Data, "SL_Chile_CL", "data", "SL_Chile_CL.sqlite")));
             Assert.True(File.Exists(Path.Combine(game.Data, "SL_Chile_CL", "assets", "words", "gato_hands.mp4")));
             Assert.False(File.Exists(Path.Combine(game.Data, "Chile_zip")));
@@ -106,6 +115,8 @@ namespace Tests
             Assert.True(game.Get<Button>("Canvas/_enterButton").interactable);
             Assert.False(game.Active("Canvas/_availablePackagesWindow"));
             Assert.Matches(@"^\d+%$", game.Text("Canvas/_loadingWindow/_progressText"));
+            game.Restart();
+            Assert.Equal(0, game.Get<TMP_Dropdown>("Canvas/_packageDropdown").value);
         }
 
         [Fact]
