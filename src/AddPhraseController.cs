@@ -358,4 +358,13 @@ public class AddPhraseController : MonoBehaviour
         
         return _associatedWords.Any(w => w.id == word.id);
     }
+
+    private void OnDestroy()
+    {
+        // The panel destroys itself when it closes, so its letter handler goes with it.
+        if (LetterInputManager.Instance != null)
+        {
+            LetterInputManager.Instance.OnLetterPressed -= LetterWasPressed;
+        }
+    }
 }

@@ -172,6 +172,8 @@ namespace Tests
             Assert.Equal(new[] { "café" }, Names(game, Categories + "/AssociatedWords/Viewport/_associatedWordsScrollViewContent"));
             Assert.Equal("Categoría agregada", game.Text(Categories + "/_feedbackImage/_feedbackText"));
             Assert.Equal(204, game.Get<Image>(Categories + "/_categoryImage").sprite.texture.width);
+            game.Do("key m");
+            Assert.Null(game.Find("WordItem(Clone)"));
         }
 
         // J20
