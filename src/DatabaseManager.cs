@@ -786,9 +786,8 @@ public class DatabaseManager : MonoBehaviour
 
     /// <summary>
     /// This is a soft delete. The row is kept with is_delete = 1, and is_local marks it as changed
-    /// on this device. The main list removes the entry whose id matches, while the letter bucket
-    /// removes by reference, so a different instance with the same id stays in the bucket. A null
-    /// word, or one with an empty name, throws.
+    /// on this device. The main list and the letter bucket remove the entries whose id matches,
+    /// whichever instance was passed. A null word, or one with an empty name, throws.
     /// </summary>
     public void RemoveWord(WordData word)
     {
@@ -802,7 +801,7 @@ public class DatabaseManager : MonoBehaviour
         char firstLetter = char.ToUpper(word.name[0]);
         if (_wordsByFirstLetter.ContainsKey(firstLetter))
         {
-            _wordsByFirstLetter[firstLetter].Remove(word);
+            _wordsByFirstLetter[firstLetter].RemoveAll(x => x.id == word.id);
         }
     }
 
@@ -897,12 +896,31 @@ public class DatabaseManager : MonoBehaviour
         string updateQuery = @"UPDATE Words SET name = ?, image = ?, video_hands = ?, video_mouth = ?, is_local = ?, updatedAt = ? WHERE id = ?";
 
         // The row is always flagged local after an edit, and the in-memory object is updated to
-        // match. The in-memory caches are not re-sorted or re-bucketed, so a renamed word stays
-        // under its old first letter.
+        // match. The caches then hold this object in place of the one with the same id, under the
+        // first letter of its new name; the main list is not re-sorted.
         _sqlManager.Execute(updateQuery, updatedWord.name, updatedWord.image, updatedWord.video_hands, updatedWord.video_mouth, 1, DateTime.Now, updatedWord.id);
         
         updatedWord.normalized_name = NormalizeText(updatedWord.name.ToLowerInvariant());
         updatedWord.is_local = 1;
+
+        int cachedIndex = _wordItems.FindIndex(x => x.id == updatedWord.id);
+        if (cachedIndex >= 0)
+        {
+            _wordItems[cachedIndex] = updatedWord;
+
+            foreach (var bucket in _wordsByFirstLetter.Values)
+            {
+                bucket.RemoveAll(x => x.id == updatedWord.id);
+            }
+
+            char firstLetter = char.ToUpper(updatedWord.name[0]);
+            if (!_wordsByFirstLetter.ContainsKey(firstLetter))
+            {
+                _wordsByFirstLetter[firstLetter] = new List<WordData>();
+            }
+
+            _wordsByFirstLetter[firstLetter].Add(updatedWord);
+        }
     }
     
     // Get all phrases

@@ -31,6 +31,16 @@ namespace Tests
             Assert.Null(db.GetRandomWordByLetter('g'));
             Assert.Equal(11, db.GetAllWords().Count);
 
+            var nature = db.GetAllCategoryItems().Single(c => c.name == "Naturaleza");
+            db.RemoveWord(db.GetWordsFromCategory(nature).Single(w => w.name == "luna"));
+            Assert.Null(db.GetRandomWordByLetter('l'));
+            var sol = db.GetWordsFromCategory(nature).Single(w => w.name == "sol");
+            sol.name = "tierra";
+            db.UpdateWord(sol);
+            Assert.Null(db.GetRandomWordByLetter('s'));
+            Assert.Equal("tierra", db.GetRandomWordByLetter('t').name);
+            Assert.Equal(new[] { "tierra" }, db.SearchWords("tie").Select(w => w.name));
+
             var packages = PackageManager.Instance;
             var root = Path.Combine(game.Data, "SL_Chile_CL");
             Assert.Equal(Path.Combine(root, "cover.png"), packages.GetCurrentPackageAssetsPath("cover.png"));
