@@ -585,11 +585,10 @@ public class MainMenuManager : MonoBehaviour
                 // A negative id was written by a remap above and is the negated id of a row
                 // inserted into the new database, so it is looked up there; any other id is a
                 // local row.
-                WordData word = wordCategory.word_id < 0 ? null : _localDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", wordCategory.word_id);
-                CategoryItem category = wordCategory.category_id < 0 ? null : _localDB.QueryFirstRecord<CategoryItem>(out success, "SELECT * FROM Categories WHERE id = ?", wordCategory.category_id);
-
-                if (word == null) word = _newDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", -wordCategory.word_id);
-                if (category == null) category = _newDB.QueryFirstRecord<CategoryItem>(out success, "SELECT * FROM Categories WHERE id = ?", -wordCategory.category_id);
+                WordData word = wordCategory.word_id < 0 ? _newDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", -wordCategory.word_id)
+                    : _localDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", wordCategory.word_id);
+                CategoryItem category = wordCategory.category_id < 0 ? _newDB.QueryFirstRecord<CategoryItem>(out success, "SELECT * FROM Categories WHERE id = ?", -wordCategory.category_id)
+                    : _localDB.QueryFirstRecord<CategoryItem>(out success, "SELECT * FROM Categories WHERE id = ?", wordCategory.category_id);
 
                 if (word == null || category == null)
                 {
@@ -663,11 +662,10 @@ public class MainMenuManager : MonoBehaviour
 
                 bool success;
 
-                WordData word = wordPhrase.word_id < 0 ? null : _localDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", wordPhrase.word_id);
-                PhraseData phrase = wordPhrase.phrase_id < 0 ? null : _localDB.QueryFirstRecord<PhraseData>(out success, "SELECT * FROM Phrases WHERE id = ?", wordPhrase.phrase_id);
-
-                if (word == null) word = _newDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", -wordPhrase.word_id);
-                if (phrase == null) phrase = _newDB.QueryFirstRecord<PhraseData>(out success, "SELECT * FROM Phrases WHERE id = ?", -wordPhrase.phrase_id);
+                WordData word = wordPhrase.word_id < 0 ? _newDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", -wordPhrase.word_id)
+                    : _localDB.QueryFirstRecord<WordData>(out success, "SELECT * FROM Words WHERE id = ?", wordPhrase.word_id);
+                PhraseData phrase = wordPhrase.phrase_id < 0 ? _newDB.QueryFirstRecord<PhraseData>(out success, "SELECT * FROM Phrases WHERE id = ?", -wordPhrase.phrase_id)
+                    : _localDB.QueryFirstRecord<PhraseData>(out success, "SELECT * FROM Phrases WHERE id = ?", wordPhrase.phrase_id);
 
                 if (word == null || phrase == null)
                 {
