@@ -211,7 +211,7 @@ public class DatabaseManager : MonoBehaviour
     {
         try
         {
-            string query = "SELECT * FROM WordCategories";
+            string query = "SELECT * FROM WordCategories WHERE is_delete = 0";
             _wordCategoryLinks = _sqlManager.Query<WordCategory>(query);
         }
         catch (Exception e)
@@ -220,8 +220,7 @@ public class DatabaseManager : MonoBehaviour
             _wordCategoryLinks.Clear();
         }
 
-        // Builds a word-to-categories index. Links come from the full table, including rows with
-        // is_delete set, since the query does not exclude them.
+        // Builds a word-to-categories index from the links that are not deleted.
         foreach (var link in _wordCategoryLinks)
         {
             if (!_wordToCategoryIds.ContainsKey(link.word_id))
@@ -699,9 +698,14 @@ public class DatabaseManager : MonoBehaviour
                 _activeLetterFilters.Keys.Contains(entry.Key.ToUpperInvariant()))
             {
                 _activeLetterFilters[entry.Key.ToUpperInvariant()] = isEnabled;
-                return;
             }
         }
+    }
+
+    // Check if a letter is enabled
+    public bool IsLetterEnabled(string letter)
+    {
+        return !_activeLetterFilters.TryGetValue(letter.ToUpperInvariant(), out bool isEnabled) || isEnabled;
     }
 
     // Set the filter state for a specific category

@@ -75,6 +75,15 @@ public class FilterController : MonoBehaviour
         }
     }
 
+    private void OnDisable()
+    {
+        // A panel closed before the database is ready subscribes again on its next enable.
+        if (DatabaseManager.Instance != null)
+        {
+            DatabaseManager.Instance.OnDatabaseReady -= LoadFilters;
+        }
+    }
+
     private void LoadFilters()
     {
         DatabaseManager.Instance.OnDatabaseReady -= LoadFilters;
@@ -135,8 +144,9 @@ public class FilterController : MonoBehaviour
                 DatabaseManager.Instance.SetCategoryFilter(categoryId, isOn);
             });
 
-            // Toggles start locked until SetFilterByCategories enables them.
-            toggle.interactable = false;
+            // Toggles are locked while the category filter is off; SetFilterByCategories unlocks
+            // them.
+            toggle.interactable = _isCategoryFilterEnabled;
             _categoryToggles.Add(toggle);
         }
     }
@@ -162,10 +172,12 @@ public class FilterController : MonoBehaviour
         {
             // Only entries without additional information and with a name of at most one character
             // become letter toggles.
-            if (letter.Value.additional_information == null && letter.Value.name.Count() <= 1)
+            if (string.IsNullOrEmpty(letter.Value.additional_information) && letter.Value.name.Count() <= 1)
             {
                 var toggle = Instantiate(_letterTogglePrefab, _letterScrollViewContent);
                 toggle.GetComponentInChildren<TextMeshProUGUI>().text = letter.Value.name.ToUpper();
+                // As with categories, the saved state is set before the listener is attached.
+                toggle.isOn = DatabaseManager.Instance.IsLetterEnabled(letter.Value.name);
                 // Copied to a local so each listener keeps its own letter.
                 string letterName = letter.Value.name;
                 toggle.onValueChanged.AddListener((isOn) =>

@@ -207,6 +207,30 @@ namespace Tests
             db.LoadFilters();
             db.SetFilterByCategoryEnable(false);
             Assert.Equal(new[] { "agua", "árbol" }, db.SearchWords("a").Select(w => w.name));
+
+            db.RemoveWordFromCategory(db.SearchWords("perro").Single(), animals);
+            game.Restart();
+            game.Enter();
+            db = DatabaseManager.Instance;
+            db.SetFilterByCategoryEnable(true);
+            foreach (var c in db.GetAllCategoryItems()) db.SetCategoryFilter(c.id, c.id == animals.id);
+            Assert.Empty(db.SearchWords("p"));
+        }
+
+        [Fact]
+        public void ThePanelShowsTheSavedLetterStatesAndUnlocksRebuiltCategories()
+        {
+            using var game = new Game(_server).Play();
+            var categories = Filter + "/Categories/Viewport/_categoryScrollViewContent";
+            DatabaseManager.Instance.SetLetterFilter("g", false);
+            game.Do($"click {Game.Presenting}/FilterButton");
+            Assert.False(game.Get<Toggle>(game.Children(Letters).Single(p => game.Text(p + "/Text") == "G")).isOn);
+            game.Do($"toggle {Filter}/FilterByCategoriesToggle");
+            game.Do($"click {Filter}/CloseFilterButton");
+            DatabaseManager.Instance.AddNewCategory(new CategoryItem { name = "Bebidas", image = "b.png", is_local = 1 });
+            game.Do($"click {Game.Presenting}/FilterButton");
+            Assert.Equal(4, game.Children(categories).Count());
+            Assert.All(game.Children(categories), p => Assert.True(game.Get<Toggle>(p).interactable));
         }
 
         // J11
