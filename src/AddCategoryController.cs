@@ -91,11 +91,11 @@ public class AddCategoryController : MonoBehaviour
         
         var options = new List<string>();
         
-        // Only dictionary items with null additional_information become letters; the upper-case
-        // text is lowered again later to look the item up by key.
+        // Only dictionary items with null or empty additional_information become letters; the
+        // upper-case text is lowered again later to look the item up by key.
         foreach (var kvpDicItem in _dictionaryItems)
         {
-            if (kvpDicItem.Value.additional_information == null)
+            if (string.IsNullOrEmpty(kvpDicItem.Value.additional_information))
             {
                 options.Add(kvpDicItem.Value.name.ToUpper());
             }
@@ -287,7 +287,9 @@ public class AddCategoryController : MonoBehaviour
         // different file names.
         var id = DateTime.Now.ToString("yyyyMMddHHmmssfff");
         
-        var file = _categoryName.Replace(" ", "_");
+        // Spaces and characters that a file name cannot hold, such as a path separator, become
+        // underscores.
+        var file = string.Join("_", _categoryName.Replace(" ", "_").Split(Path.GetInvalidFileNameChars()));
         
         
         var extension = Path.GetExtension(_imagePath); // eg ".gif"
@@ -380,10 +382,14 @@ public class AddCategoryController : MonoBehaviour
 
     private void OnDestroy()
     {
-        // The panel destroys itself when it closes, so its letter handler goes with it.
+        // The panel destroys itself when it closes, so its letter and database handlers go with it.
         if (LetterInputManager.Instance != null)
         {
             LetterInputManager.Instance.OnLetterPressed -= LetterWasPressed;
+        }
+        if (DatabaseManager.Instance != null)
+        {
+            DatabaseManager.Instance.OnDatabaseReady -= LoadDictionaryItems;
         }
     }
 

@@ -93,7 +93,7 @@ public class AddPhraseController : MonoBehaviour
         
         foreach (var kvpDicItem in _dictionaryItems)
         {
-            if (kvpDicItem.Value.additional_information == null)
+            if (string.IsNullOrEmpty(kvpDicItem.Value.additional_information))
             {
                 options.Add(kvpDicItem.Value.name.ToUpper());
             }
@@ -266,7 +266,9 @@ public class AddPhraseController : MonoBehaviour
         // Millisecond timestamp that keeps copied file names apart when a phrase name is reused.
         var id = DateTime.Now.ToString("yyyyMMddHHmmssfff");
         
-        var file = _phraseName.Replace(" ", "_");
+        // Spaces and characters that a file name cannot hold, such as a path separator, become
+        // underscores.
+        var file = string.Join("_", _phraseName.Replace(" ", "_").Split(Path.GetInvalidFileNameChars()));
         
         
         var extension = Path.GetExtension(_singsVideoPath); // eg ".mp4"
@@ -361,10 +363,14 @@ public class AddPhraseController : MonoBehaviour
 
     private void OnDestroy()
     {
-        // The panel destroys itself when it closes, so its letter handler goes with it.
+        // The panel destroys itself when it closes, so its letter and database handlers go with it.
         if (LetterInputManager.Instance != null)
         {
             LetterInputManager.Instance.OnLetterPressed -= LetterWasPressed;
+        }
+        if (DatabaseManager.Instance != null)
+        {
+            DatabaseManager.Instance.OnDatabaseReady -= LoadDictionaryItems;
         }
     }
 }

@@ -220,7 +220,7 @@ public class EditCategoryPageManager : MonoBehaviour
         List<string> options = new();
         foreach (var kvp in _dictionaryItems)
         {
-            if (kvp.Value.additional_information == null)
+            if (string.IsNullOrEmpty(kvp.Value.additional_information))
             {
                 options.Add(kvp.Value.name.ToUpper());
             }
@@ -485,7 +485,9 @@ public class EditCategoryPageManager : MonoBehaviour
         // from colliding, since File.Copy throws when the target already exists.
         string timeNameAdition = DateTime.Now.ToString("yyyyMMddHHmmssfff");
         string fileExtention = Path.GetExtension(filePath);
-        string fileName = _currentCategory.name + "_" + timeNameAdition + "_image" + fileExtention;
+        // Characters that a file name cannot hold, such as a path separator, become underscores so
+        // the copy stays in the local categories folder.
+        string fileName = string.Join("_", _currentCategory.name.Split(Path.GetInvalidFileNameChars())) + "_" + timeNameAdition + "_image" + fileExtention;
         // Copied into the local folder, which matches is_local = 1 set on the record below.
         string newFilePath = PackageManager.Instance.GetLocalCategoriesAssetsPath(fileName);
 
@@ -651,6 +653,21 @@ public class EditCategoryPageManager : MonoBehaviour
         // Stopping the coroutine leaves the image active, so it is hidden here.
         _feedbackImage.SetActive(false);
         if (_msgCoroutine != null) { StopCoroutine(_msgCoroutine); }
+    }
+
+    private void OnDestroy()
+    {
+        // The letter input and database singletons outlive this page, so the handlers go with the
+        // page.
+        if (LetterInputManager.Instance != null)
+        {
+            LetterInputManager.Instance.OnLetterPressed -= LetterWasPressed;
+        }
+        if (DatabaseManager.Instance != null)
+        {
+            DatabaseManager.Instance.OnDatabaseReady -= LoadCategories;
+            DatabaseManager.Instance.OnDatabaseReady -= LoadDictionaryItems;
+        }
     }
     #endregion
 }

@@ -123,6 +123,11 @@ public class EditPhrasePageManager : MonoBehaviour
 
             _phraseVideoDisplay.SetVideoByUrl(videoPath);
         }
+        else
+        {
+            // A phrase without a video must not keep showing the previous phrase's video.
+            _phraseVideoDisplay.StopVideo();
+        }
 
         LoadAssociatedWords();
     }
@@ -225,7 +230,7 @@ public class EditPhrasePageManager : MonoBehaviour
         foreach (var item in _dictionaryItems)
         {
             //Only add single letter words
-            if (item.Value.additional_information == null)
+            if (string.IsNullOrEmpty(item.Value.additional_information))
             {
                 alphabet.Add(item.Value.name.ToUpper());
             }
@@ -384,7 +389,9 @@ public class EditPhrasePageManager : MonoBehaviour
         // Define the destination path where you want to save the file
         string timestamp = DateTime.Now.ToString("yyyyMMddHHmmssfff");
         string fileExtension = Path.GetExtension(filePath);
-        string newFileName = _currentPhrase.name + "_" + timestamp + "_video" + fileExtension;
+        // Characters that a file name cannot hold, such as a path separator, become underscores so
+        // the copy stays in the local phrases folder.
+        string newFileName = string.Join("_", _currentPhrase.name.Split(Path.GetInvalidFileNameChars())) + "_" + timestamp + "_video" + fileExtension;
         string destinationPath = Path.Combine(PackageManager.Instance.GetLocalPhrasesPath(), newFileName);
 
         File.Copy(filePath, destinationPath);
@@ -593,8 +600,17 @@ public class EditPhrasePageManager : MonoBehaviour
 
     void OnDestroy()
     {
-        // Only this listener is removed here. Handlers on the database and letter input singletons
-        // stay attached.
+        // The letter input and database singletons outlive this page, so their handlers are
+        // removed too.
         _phrasesDropdown.onValueChanged.RemoveListener(OnPhraseSelected);
+        if (LetterInputManager.Instance != null)
+        {
+            LetterInputManager.Instance.OnLetterPressed -= LetterWasPressed;
+        }
+        if (DatabaseManager.Instance != null)
+        {
+            DatabaseManager.Instance.OnDatabaseReady -= LoadPhrasesItems;
+            DatabaseManager.Instance.OnDatabaseReady -= LoadDictionaryItems;
+        }
     }
 }

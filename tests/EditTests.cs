@@ -62,6 +62,12 @@ namespace Tests
             game.Do("file " + Asset("words/sol_hands.mp4"));
             Assert.StartsWith(Local(game, "phrases", "Adiós, mamá_"), game.Get<VideoPlayer>(Phrases + "/_phraseVideoDisplay").url);
             Assert.Equal("Video de manos cargado", game.Text(Phrases + "/_feedbackImage/_feedbackText"));
+            game.Do($"click {Phrases}/_editPhraseNameButton");
+            game.Do($"type {Phrases}/_phraseNameInputField Sí/No");
+            game.Do($"click {Phrases}/_editPhraseNameConfirmButton");
+            game.Do($"click {Phrases}/UploadVideoButton");
+            game.Do("file " + Asset("words/sol_hands.mp4"));
+            Assert.StartsWith(Local(game, "phrases", "Sí_No_"), game.Get<VideoPlayer>(Phrases + "/_phraseVideoDisplay").url);
 
             game.Do("key g");
             Assert.Equal("G", game.Get<TMP_Dropdown>(Phrases + "/_lettersDropdown").options[game.Get<TMP_Dropdown>(Phrases + "/_lettersDropdown").value].text);
@@ -77,6 +83,15 @@ namespace Tests
             game.Do($"click {Phrases}/_deletePhrasePanel/ConfirmDeleteButton");
             Assert.Equal(new[] { "El gato y el perro", "Mi mamá toma café" }, dropdown.options.Select(o => o.text));
             Assert.False(game.Active(Phrases + "/_deletePhrasePanel"));
+
+            DatabaseManager.Instance.AddNewPhrase(new PhraseData { name = "Sin video", is_local = 1 });
+            game.Restart();
+            game.Enter();
+            game.Do("click Canvas/Tabs/EditPhrasesTab");
+            game.Run(0.5f);
+            Assert.True(game.Get<VideoPlayer>(Phrases + "/_phraseVideoDisplay").isPlaying);
+            game.Do($"select {Phrases}/_phrasesDropdown 2");
+            Assert.False(game.Get<VideoPlayer>(Phrases + "/_phraseVideoDisplay").isPlaying);
         }
 
         // J17
