@@ -33,6 +33,8 @@ public class AvailablePackageUI : MonoBehaviour
     {
         _availablePackage = availablePackage;
         _downloadCallback = callback;
+        // A reused item drops the listener of its earlier state, so one click calls back once.
+        _downloadButton.onClick.RemoveAllListeners();
 
         _countryText.text = availablePackage.name;
         _versionText.text = availablePackage.version;
@@ -48,8 +50,6 @@ public class AvailablePackageUI : MonoBehaviour
             _downloadButtonLocalizeStringEvent.StringReference = _downloadMsg;
             _downloadButtonText.color = Color.white;
             _downloadButtonImage.color = _downloadColor;
-            // AddListener stacks, so calling SetPackage again on the same item fires the callback
-            // more than once per click.
             _downloadButton.onClick.AddListener(() => _downloadCallback?.Invoke(_availablePackage));
         }
         else if (downloadedPackages.packages[packageIndexInDownloaded].version != availablePackage.version)

@@ -84,7 +84,8 @@ public class WebRequestManager : MonoBehaviour
     /// and deletes the zip. callback(true) fires only after all of these steps succeed.
     /// </summary>
     public IEnumerator DownloadPackage(Package package, Action<float> onProgress, Action<bool> callback) {
-        UnityWebRequest request = CreateRequest(_baseUrl + _downloadPath + package.identifier, RequestType.GET);
+        // Disposed when the routine ends, whichever way it ends.
+        using UnityWebRequest request = CreateRequest(_baseUrl + _downloadPath + package.identifier, RequestType.GET);
 
         // Begin download and wait for completion
         var operation = request.SendWebRequest();

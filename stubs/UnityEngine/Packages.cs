@@ -221,7 +221,7 @@ namespace UnityEngine.Networking
     }
 
     /// <summary>Real HTTP through HttpClient, on a worker; the frame loop polls isDone.</summary>
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
@@ -247,6 +247,13 @@ namespace UnityEngine.Networking
         }
 
         public void SetRequestHeader(string name, string value) => _headers[name] = value;
+
+        /// <summary>Lets go of the handlers and the body they hold.</summary>
+        public void Dispose()
+        {
+            uploadHandler = null;
+            downloadHandler = null;
+        }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
