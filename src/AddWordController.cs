@@ -112,9 +112,8 @@ public class AddWordController : MonoBehaviour
             return;
         }
         
-        // Only leading spaces are trimmed and the text is lowered; trailing spaces stay in the
-        // stored name.
-        var word = _wordName.TrimStart().ToLower();
+        // Leading and trailing spaces are trimmed and the text is lowered.
+        var word = _wordName.Trim().ToLower();
         
         foreach (var wordChar in word)
         {

@@ -73,9 +73,19 @@ public class CompleteTheWord : MonoBehaviour
 
 	void Start()
 	{
-		// Subscribed in Start rather than OnEnable, so this handler is added once and never
-		// removed.
+		// Subscribed in Start rather than OnEnable, so this handler is added once and removed in
+		// OnDestroy.
 		_wordsPage.OnWordChanged += UpdateWordText;
+	}
+
+	void OnDestroy()
+	{
+		_wordsPage.OnWordChanged -= UpdateWordText;
+		if (DatabaseManager.Instance != null)
+		{
+			DatabaseManager.Instance.OnDatabaseReady -= GetFeedbackMessages;
+			DatabaseManager.Instance.OnDatabaseReady -= GetDictionaryItems;
+		}
 	}
 	
 

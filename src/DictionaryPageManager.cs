@@ -80,6 +80,15 @@ public class DictionaryPageManager : MonoBehaviour
         }
     }
 
+    private void OnDestroy()
+    {
+        // A page destroyed before the database is ready must not be called when it gets ready.
+        if (DatabaseManager.Instance != null)
+        {
+            DatabaseManager.Instance.OnDatabaseReady -= LoadFilters;
+        }
+    }
+
     private IEnumerator LoadFilterWaitRoutine()
     {
         // Waits one frame before rebuilding the filters.

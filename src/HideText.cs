@@ -10,6 +10,10 @@ public class HideText : MonoBehaviour
     /// </summary>
     public void Hide(bool hide)
     {
-        _textToHide?.SetActive(!hide);
+        // Unity's own null check, which ?. skips, also catches a destroyed target.
+        if (_textToHide != null)
+        {
+            _textToHide.SetActive(!hide);
+        }
     }
 }

@@ -24,4 +24,10 @@ public class PageTabsController : MonoBehaviour
             _storyTab.SetActive(false);
         }
     }
+
+    void OnDestroy() {
+        if(DatabaseManager.Instance != null) {
+            DatabaseManager.Instance.OnDatabaseReady -= CheckTabs;
+        }
+    }
 }

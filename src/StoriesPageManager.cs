@@ -161,11 +161,14 @@ public class StoriesPageManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Removes the listeners that call SetStory on this component.
+    /// Removes the listeners that call SetStory on this component, and its database handler.
     /// </summary>
     void OnDestroy() {
         foreach (var button in _storyButtons) {
             button.onClick.RemoveAllListeners();
+        }
+        if (DatabaseManager.Instance != null) {
+            DatabaseManager.Instance.OnDatabaseReady -= LoadStories;
         }
     }
 
