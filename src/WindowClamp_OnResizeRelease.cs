@@ -206,7 +206,7 @@ public class WindowClamp_OnResizeRelease : MonoBehaviour
 	{
 		try
 		{
-			// After close or quit every message is passed straight to the previous WndProc, so
+			// After destroy or quit every message is passed straight to the previous WndProc, so
 			// nothing is clamped while the window is torn down.
 			if (s_ShuttingDown)
 				return CallWindowProc(s_OldWndProc, hWnd, msg, wParam, lParam);
@@ -231,10 +231,10 @@ public class WindowClamp_OnResizeRelease : MonoBehaviour
 					s_IsResizing = false;
 				}
 			}
-			else if (msg == WM_CLOSE || msg == WM_DESTROY || msg == WM_NCDESTROY)
+			else if (msg == WM_DESTROY || msg == WM_NCDESTROY)
 			{
-				// The flag is never cleared, so once any of these messages arrives the hook stays
-				// a pass-through.
+				// Only a window that is really going away makes the hook a pass-through; a close
+				// that the application cancels leaves clamping on. The flag is never cleared.
 				s_ShuttingDown = true;
 			}
 		}
@@ -530,12 +530,12 @@ public class WindowClamp_OnResizeRelease : MonoBehaviour
 	[DllImport("user32.dll", CharSet = CharSet.Ansi)]
 	static extern int GetClassNameA(nint hWnd, StringBuilder lpClassName, int nMaxCount);
 
-	[DllImport("user32.dll", EntryPoint = "SetWindowLongPtrA")]
+	[DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
 	static extern nint SetWindowLongPtr64(nint hWnd, int nIndex, nint dwNewLong);
 
-	[DllImport("user32.dll", EntryPoint = "SetWindowLongA")]
+	[DllImport("user32.dll", EntryPoint = "SetWindowLongW")]
 	static extern nint SetWindowLong32(nint hWnd, int nIndex, nint dwNewLong);
 
-	[DllImport("user32.dll", EntryPoint = "CallWindowProcA")]
+	[DllImport("user32.dll", EntryPoint = "CallWindowProcW")]
 	static extern nint CallWindowProc(nint prev, nint hWnd, uint msg, nint wParam, nint lParam);
 }
