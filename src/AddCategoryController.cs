@@ -287,9 +287,7 @@ public class AddCategoryController : MonoBehaviour
         // different file names.
         var id = DateTime.Now.ToString("yyyyMMddHHmmssfff");
         
-        // Spaces and characters that a file name cannot hold, such as a path separator, become
-        // underscores.
-        var file = string.Join("_", _categoryName.Replace(" ", "_").Split(Path.GetInvalidFileNameChars()));
+        var file = Helper.ToFileName(_categoryName.Replace(" ", "_"));
         
         
         var extension = Path.GetExtension(_imagePath); // eg ".gif"

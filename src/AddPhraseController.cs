@@ -266,9 +266,7 @@ public class AddPhraseController : MonoBehaviour
         // Millisecond timestamp that keeps copied file names apart when a phrase name is reused.
         var id = DateTime.Now.ToString("yyyyMMddHHmmssfff");
         
-        // Spaces and characters that a file name cannot hold, such as a path separator, become
-        // underscores.
-        var file = string.Join("_", _phraseName.Replace(" ", "_").Split(Path.GetInvalidFileNameChars()));
+        var file = Helper.ToFileName(_phraseName.Replace(" ", "_"));
         
         
         var extension = Path.GetExtension(_singsVideoPath); // eg ".mp4"

@@ -485,9 +485,7 @@ public class EditCategoryPageManager : MonoBehaviour
         // from colliding, since File.Copy throws when the target already exists.
         string timeNameAdition = DateTime.Now.ToString("yyyyMMddHHmmssfff");
         string fileExtention = Path.GetExtension(filePath);
-        // Characters that a file name cannot hold, such as a path separator, become underscores so
-        // the copy stays in the local categories folder.
-        string fileName = string.Join("_", _currentCategory.name.Split(Path.GetInvalidFileNameChars())) + "_" + timeNameAdition + "_image" + fileExtention;
+        string fileName = Helper.ToFileName(_currentCategory.name) + "_" + timeNameAdition + "_image" + fileExtention;
         // Copied into the local folder, which matches is_local = 1 set on the record below.
         string newFilePath = PackageManager.Instance.GetLocalCategoriesAssetsPath(fileName);
 

@@ -389,9 +389,7 @@ public class EditPhrasePageManager : MonoBehaviour
         // Define the destination path where you want to save the file
         string timestamp = DateTime.Now.ToString("yyyyMMddHHmmssfff");
         string fileExtension = Path.GetExtension(filePath);
-        // Characters that a file name cannot hold, such as a path separator, become underscores so
-        // the copy stays in the local phrases folder.
-        string newFileName = string.Join("_", _currentPhrase.name.Split(Path.GetInvalidFileNameChars())) + "_" + timestamp + "_video" + fileExtension;
+        string newFileName = Helper.ToFileName(_currentPhrase.name) + "_" + timestamp + "_video" + fileExtension;
         string destinationPath = Path.Combine(PackageManager.Instance.GetLocalPhrasesPath(), newFileName);
 
         File.Copy(filePath, destinationPath);

@@ -26,4 +26,13 @@ public static class Helper
 
         return Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
     }
+
+    /// <summary>
+    /// Turns each character that a file name cannot hold, such as a path separator, into an
+    /// underscore, so a file named after user text stays in the folder it is copied to.
+    /// </summary>
+    public static string ToFileName(string name)
+    {
+        return string.Join("_", name.Split(Path.GetInvalidFileNameChars()));
+    }
 }
