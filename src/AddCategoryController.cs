@@ -348,10 +348,10 @@ public class AddCategoryController : MonoBehaviour
         CloseWindow(false, null);
     }   
     
-    private void CloseWindow(bool phraseWasAdded ,CategoryItem newCategory)
+    private void CloseWindow(bool categoryWasAdded ,CategoryItem newCategory)
     {
         // Listeners are told before the object is destroyed, so they still see a live controller.
-        OnAddCategoryControllerClosing?.Invoke(phraseWasAdded, newCategory);
+        OnAddCategoryControllerClosing?.Invoke(categoryWasAdded, newCategory);
         Destroy(gameObject);
     }
     

@@ -46,7 +46,7 @@ public class AddPhraseController : MonoBehaviour
     private WordData _currentWordToAdd;
     
     private string _phraseName;
-    private string _singsVideoPath;
+    private string _signsVideoPath;
     
     private Dictionary<string, DictionaryItem> _dictionaryItems;
     
@@ -245,9 +245,9 @@ public class AddPhraseController : MonoBehaviour
     
     private void UploadSignsVideo_OnOpenFileSuccesful(string filePath)
     {             
-        _singsVideoPath = filePath;
-        Debug.Log("Selected mouth video: " + _singsVideoPath );
-        _signsVideoDisplayPreview.SetVideoByUrl(_singsVideoPath);
+        _signsVideoPath = filePath;
+        Debug.Log("Selected mouth video: " + _signsVideoPath );
+        _signsVideoDisplayPreview.SetVideoByUrl(_signsVideoPath);
     }
     
     
@@ -255,7 +255,7 @@ public class AddPhraseController : MonoBehaviour
     /// Adds a new phrase with the specified name, videos, and associated words.
     public void AddPhrase()
     {
-        if (string.IsNullOrEmpty(_phraseName) || string.IsNullOrEmpty(_singsVideoPath) || _associatedWords.Count == 0)
+        if (string.IsNullOrEmpty(_phraseName) || string.IsNullOrEmpty(_signsVideoPath) || _associatedWords.Count == 0)
         {
             Debug.LogWarning("Cannot add phrase, missing required fields.");
             return;
@@ -269,14 +269,14 @@ public class AddPhraseController : MonoBehaviour
         var file = Helper.ToFileName(_phraseName.Replace(" ", "_"));
         
         
-        var extension = Path.GetExtension(_singsVideoPath); // eg ".mp4"
+        var extension = Path.GetExtension(_signsVideoPath); // eg ".mp4"
         
         // For example, "good morning" with ".mp4" gives "good_morning_<id>_video.mp4".
         var videoName = file + "_" + id + "_video" + extension;
         var newVideoPath = PackageManager.Instance.GetLocalPhraseAssetPath(videoName);
         
         // File.Copy throws if the target exists, so the file name must be unique.
-        File.Copy(_singsVideoPath, newVideoPath);
+        File.Copy(_signsVideoPath, newVideoPath);
         
         var newPhrase = new PhraseData
         {
@@ -344,7 +344,7 @@ public class AddPhraseController : MonoBehaviour
     
     private void Update()
     {
-        _addPhraseButton.interactable = !string.IsNullOrEmpty(_phraseName) && !string.IsNullOrEmpty(_singsVideoPath) && _associatedWords.Count > 0;
+        _addPhraseButton.interactable = !string.IsNullOrEmpty(_phraseName) && !string.IsNullOrEmpty(_signsVideoPath) && _associatedWords.Count > 0;
         
         _addWordButton.gameObject.SetActive(_currentWordToAdd != null);
         

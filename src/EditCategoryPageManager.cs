@@ -579,13 +579,13 @@ public class EditCategoryPageManager : MonoBehaviour
         _currentAddCategoryController.OnAddCategoryControllerClosing += AddCategoryPanelHasClose;
     }
 
-    private void AddCategoryPanelHasClose(bool wordWasAdded, CategoryItem newCategory)
+    private void AddCategoryPanelHasClose(bool categoryWasAdded, CategoryItem newCategory)
     {
         // Unsubscribe first so a controller that raises the event twice cannot run this handler
         // again.
         _currentAddCategoryController.OnAddCategoryControllerClosing -= AddCategoryPanelHasClose;
 
-        if (wordWasAdded == true)
+        if (categoryWasAdded)
         {
             if (_msgCoroutine != null)
             {

@@ -459,15 +459,15 @@ public class EditPhrasePageManager : MonoBehaviour
         CancelEditPhraseName();
 
         _currentAddPhraseController = Instantiate(_addPhraseControllerPrefab, _canvasTransform);
-        _currentAddPhraseController.OnAddPhraseControllerClosing += AddWordPanelHasClose;
+        _currentAddPhraseController.OnAddPhraseControllerClosing += AddPhrasePanelHasClose;
     }
 
-    void AddWordPanelHasClose(bool wordWasAdded, PhraseData newPhrase)
+    void AddPhrasePanelHasClose(bool phraseWasAdded, PhraseData newPhrase)
     {
         // Detach before anything else, so the closing panel holds no reference back to this page.
-        _currentAddPhraseController.OnAddPhraseControllerClosing -= AddWordPanelHasClose;
+        _currentAddPhraseController.OnAddPhraseControllerClosing -= AddPhrasePanelHasClose;
 
-        if (wordWasAdded)
+        if (phraseWasAdded)
         {
             if (_msgCoroutine != null)
             {
