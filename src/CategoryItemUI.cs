@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// One selectable category in the edit list; raises onWordSelected when its toggle turns on.
+/// One selectable category in the edit list; raises onCategorySelected when its toggle turns on.
 /// </summary>
 public class CategoryItemUI : MonoBehaviour
 {
@@ -13,7 +13,7 @@ public class CategoryItemUI : MonoBehaviour
     [SerializeField] private Toggle _toggle;
     private CategoryItem currentCategory;
 
-    public Action<CategoryItem> onWordSelected;
+    public Action<CategoryItem> onCategorySelected;
     public CategoryItem CurrentCategory => currentCategory;
 
     public void Setup(CategoryItem category, ToggleGroup toggleGroup)
@@ -27,7 +27,7 @@ public class CategoryItemUI : MonoBehaviour
             {
                 if (isOn)
                 {
-                    onWordSelected?.Invoke(currentCategory);
+                    onCategorySelected?.Invoke(currentCategory);
                 }
             });
         }

@@ -116,7 +116,7 @@ public class EditCategoryPageManager : MonoBehaviour
             // Destroyed toggles compare equal to null in Unity, so entries may already be gone.
             if (toggle != null)
             {
-                toggle.onWordSelected -= LoadCategory;
+                toggle.onCategorySelected -= LoadCategory;
                 Destroy(toggle.gameObject);
             }
         }
@@ -130,7 +130,7 @@ public class EditCategoryPageManager : MonoBehaviour
         {
             CategoryItemUI categoryItem = Instantiate(_categoryUIPrefab, _categoryScrollViewContent);
             categoryItem.Setup(category, _categoryToggleGroup);
-            categoryItem.onWordSelected += LoadCategory;
+            categoryItem.onCategorySelected += LoadCategory;
             _categoryToggles.Add(categoryItem);
         }
     }
@@ -341,7 +341,7 @@ public class EditCategoryPageManager : MonoBehaviour
         {
             if (category != null && category.CurrentCategory.id == _currentCategory.id)
             {
-                category.onWordSelected -= LoadCategory;
+                category.onCategorySelected -= LoadCategory;
                 Destroy(category.gameObject);
                 break;
             }
