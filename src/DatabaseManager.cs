@@ -720,7 +720,7 @@ public class DatabaseManager : MonoBehaviour
         return !_activeCategoryFilters.ContainsKey(categoryId) || _activeCategoryFilters[categoryId];
     }
     
-    public void SetFilterBylLettesEnabled(bool isEnabled)
+    public void SetFilterByLettersEnabled(bool isEnabled)
     {
         _isFilterByLettersEnabled = isEnabled;
     }
@@ -820,12 +820,10 @@ public class DatabaseManager : MonoBehaviour
         // Query the database to get the current record for the word
         string queryToGetCurrentWord = @"SELECT * FROM Words WHERE id = ? AND is_delete = 0";
 
-        bool somethingGoneWrong;
-        WordData currentWord =  _sqlManager.QueryFirstRecord<WordData>(out somethingGoneWrong, queryToGetCurrentWord, updatedWord.id);
+        bool isQuerySuccessful;
+        WordData currentWord =  _sqlManager.QueryFirstRecord<WordData>(out isQuerySuccessful, queryToGetCurrentWord, updatedWord.id);
 
-        // With the shown check, the method goes on only when QueryFirstRecord sets its out flag to
-        // true and a row is returned.
-        if (currentWord == null || somethingGoneWrong == false)
+        if (currentWord == null || isQuerySuccessful == false)
         {
             Debug.LogError($"Word with ID {updatedWord.id} not found in the database.");
             return;

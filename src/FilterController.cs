@@ -211,7 +211,7 @@ public class FilterController : MonoBehaviour
 
     public void SetFilterByLetters(bool isEnable)
     {
-        DatabaseManager.Instance?.SetFilterBylLettesEnabled(isEnable);
+        DatabaseManager.Instance?.SetFilterByLettersEnabled(isEnable);
 
         foreach (Toggle toggle in _letterToggles)
         {

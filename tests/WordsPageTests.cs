@@ -199,7 +199,7 @@ namespace Tests
             Assert.Empty(db.SearchWords("casa"));
             Assert.Contains(db.GetRandomWord().name, new[] { "gato", "perro" });
             db.SetLetterFilter("p", false);
-            db.SetFilterBylLettesEnabled(true);
+            db.SetFilterByLettersEnabled(true);
             Assert.Equal("gato", db.GetRandomWord().name);
             db.SetLetterFilter("a", true);
             db.SetCategoryFilter(animals.id, false);
