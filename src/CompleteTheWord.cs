@@ -92,20 +92,14 @@ public class CompleteTheWord : MonoBehaviour
 	void GetFeedbackMessages()
 	{
 		// Get wrong feedback messages
-		string feedback01 = DatabaseManager.Instance.GetLocalizedText("again");
-		string feedback02 = DatabaseManager.Instance.GetLocalizedText("try_again");
-		string feedback03 = DatabaseManager.Instance.GetLocalizedText("keep_trying");
-		_wrongFeedbackMessages.Add(feedback01);
-		_wrongFeedbackMessages.Add(feedback02);
-		_wrongFeedbackMessages.Add(feedback03);
+		_wrongFeedbackMessages.Add(DatabaseManager.Instance.GetLocalizedText("again"));
+		_wrongFeedbackMessages.Add(DatabaseManager.Instance.GetLocalizedText("try_again"));
+		_wrongFeedbackMessages.Add(DatabaseManager.Instance.GetLocalizedText("keep_trying"));
 
 		// Get correct feedback messages
-		string feedback04 = DatabaseManager.Instance.GetLocalizedText("bravo");
-		string feedback05 = DatabaseManager.Instance.GetLocalizedText("excellent");
-		string feedback06 = DatabaseManager.Instance.GetLocalizedText("very_good");
-		_correctFeedbackMessages.Add(feedback04);
-		_correctFeedbackMessages.Add(feedback05);
-		_correctFeedbackMessages.Add(feedback06);
+		_correctFeedbackMessages.Add(DatabaseManager.Instance.GetLocalizedText("bravo"));
+		_correctFeedbackMessages.Add(DatabaseManager.Instance.GetLocalizedText("excellent"));
+		_correctFeedbackMessages.Add(DatabaseManager.Instance.GetLocalizedText("very_good"));
 
 		// Get extra feedback message for when user gets it wrong a few times and the app reveals the correct answer
 		_revealWordMessage = DatabaseManager.Instance.GetLocalizedText("this_is_the_correct_answer");
@@ -282,16 +276,16 @@ public class CompleteTheWord : MonoBehaviour
 		_feedbackImage.sprite = isCorrect ? _correctFeedbackSprite : _wrongFeedbackSprite;
 		_feedbackImage.gameObject.SetActive(true);
 
-		int randomFeedbacktIndex;
+		int randomFeedbackIndex;
 		// Draws again until the message differs from the one shown, so feedback does not repeat
 		// twice in a row; with one message, or none, any index is accepted.
 		do
 		{
-			randomFeedbacktIndex = UnityEngine.Random.Range(0, isCorrect ? _correctFeedbackMessages.Count : _wrongFeedbackMessages.Count);
+			randomFeedbackIndex = UnityEngine.Random.Range(0, isCorrect ? _correctFeedbackMessages.Count : _wrongFeedbackMessages.Count);
 		}
-		while ((isCorrect && _correctFeedbackMessages.Count > 1 && _correctFeedbackMessages[randomFeedbacktIndex] == _feedbackText.text)
-			|| (!isCorrect && _wrongFeedbackMessages.Count > 1 && _wrongFeedbackMessages[randomFeedbacktIndex] == _feedbackText.text));
-		_feedbackText.text = isCorrect ? _correctFeedbackMessages[randomFeedbacktIndex] : _wrongFeedbackMessages[randomFeedbacktIndex];
+		while ((isCorrect && _correctFeedbackMessages.Count > 1 && _correctFeedbackMessages[randomFeedbackIndex] == _feedbackText.text)
+			|| (!isCorrect && _wrongFeedbackMessages.Count > 1 && _wrongFeedbackMessages[randomFeedbackIndex] == _feedbackText.text));
+		_feedbackText.text = isCorrect ? _correctFeedbackMessages[randomFeedbackIndex] : _wrongFeedbackMessages[randomFeedbackIndex];
 	}
 
 	/// <summary>
@@ -321,7 +315,7 @@ public class CompleteTheWord : MonoBehaviour
 
 		// Firs we need to see what the umber og missing caracters has the word, this is needed to put all the anderscores in place
 		string word = _wordsPage.CurrentWord.name.ToLowerInvariant();
-		string wordTrimmed = string.Empty; ;
+		string wordTrimmed = string.Empty;
 
 		foreach (char c in word)
 		{
