@@ -172,11 +172,11 @@ public class MainMenuManager : MonoBehaviour
     {
         _loadingWindow.SetActive(true);
 
-        StartCoroutine(_webRequestManager.DownloadPackage(package, (progres) => {
+        StartCoroutine(_webRequestManager.DownloadPackage(package, (progress) => {
 
             // The progress callback's value is divided by the package's file_size to get a 0 to 1
             // fill; for example 2.5 of 10 gives 0.25 and shows "25%".
-            float fill = progres / package.file_size;
+            float fill = progress / package.file_size;
             _progressBar.fillAmount = fill;
             _progressText.text = string.Format("{0:F0}%", fill * 100);
         }, 
@@ -443,9 +443,9 @@ public class MainMenuManager : MonoBehaviour
 
                     // last_insert_rowid belongs to the same connection that ran the INSERT, so it
                     // returns the id the new database just assigned to this word.
-                    string sqlQuery2 = "SELECT last_insert_rowid() AS id";
+                    string lastInsertIdQuery = "SELECT last_insert_rowid() AS id";
 
-                    WordData newWord = _newDB.QueryFirstRecord<WordData>(out bool success, sqlQuery2);
+                    WordData newWord = _newDB.QueryFirstRecord<WordData>(out bool success, lastInsertIdQuery);
     
                     if (success)
                     {
@@ -490,9 +490,9 @@ public class MainMenuManager : MonoBehaviour
                         continue;
                     }
 
-                    string sqlQuery2 = "SELECT last_insert_rowid() AS id";
+                    string lastInsertIdQuery = "SELECT last_insert_rowid() AS id";
 
-                    CategoryItem newCategory = _newDB.QueryFirstRecord<CategoryItem>(out bool success, sqlQuery2);
+                    CategoryItem newCategory = _newDB.QueryFirstRecord<CategoryItem>(out bool success, lastInsertIdQuery);
     
                     if (success)
                     {
@@ -529,9 +529,9 @@ public class MainMenuManager : MonoBehaviour
                         continue;
                     }
 
-                    string sqlQuery2 = "SELECT last_insert_rowid() AS id";
+                    string lastInsertIdQuery = "SELECT last_insert_rowid() AS id";
 
-                    PhraseData newPhrase = _newDB.QueryFirstRecord<PhraseData>(out bool success, sqlQuery2);
+                    PhraseData newPhrase = _newDB.QueryFirstRecord<PhraseData>(out bool success, lastInsertIdQuery);
     
                     if (success)
                     {
