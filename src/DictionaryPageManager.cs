@@ -166,10 +166,10 @@ public class DictionaryPageManager : MonoBehaviour
                 }
                 else
                 {
-                    string categoryImagepath = filterItem.is_local == 0 ? PackageManager.Instance.GetCategoriesAssetsPath(filterItem.image)
+                    string categoryImagePath = filterItem.is_local == 0 ? PackageManager.Instance.GetCategoriesAssetsPath(filterItem.image)
                             :PackageManager.Instance.GetLocalCategoriesAssetsPath(filterItem.image);
 
-                    Sprite categoryImage = Helper.LoadSprite(categoryImagepath);
+                    Sprite categoryImage = Helper.LoadSprite(categoryImagePath);
 
                     if (categoryImage != null)
                     {
@@ -177,7 +177,7 @@ public class DictionaryPageManager : MonoBehaviour
                     }
                     else
                     {
-                        Debug.LogWarning($"Category image not found: {categoryImagepath}");
+                        Debug.LogWarning($"Category image not found: {categoryImagePath}");
                         newToggle.SetupCategory(null, filterItem.name);
                     }
                 }

@@ -33,15 +33,15 @@ public class DropdownHandler : MonoBehaviour
             return;
         }
 
-        float _viewportHeight = _viewport.rect.height;
-        float _itemHeight = _itemTemplate.rect.height;
+        float viewportHeight = _viewport.rect.height;
+        float itemHeight = _itemTemplate.rect.height;
 
-        if (_itemHeight <= 0) {
+        if (itemHeight <= 0) {
             return;
         }
 
         // Example: viewport 300 and item 50 give 6 visible rows.
-        int visibleItems = Mathf.FloorToInt(_viewportHeight / _itemHeight);
+        int visibleItems = Mathf.FloorToInt(viewportHeight / itemHeight);
         int totalItems = _dropdown.options.Count;
         int selectedIndex = _dropdown.value;
 

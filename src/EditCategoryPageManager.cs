@@ -483,9 +483,9 @@ public class EditCategoryPageManager : MonoBehaviour
     {
         // A millisecond timestamp in the file name keeps repeated uploads for the same category
         // from colliding, since File.Copy throws when the target already exists.
-        string timeNameAdition = DateTime.Now.ToString("yyyyMMddHHmmssfff");
-        string fileExtention = Path.GetExtension(filePath);
-        string fileName = Helper.ToFileName(_currentCategory.name) + "_" + timeNameAdition + "_image" + fileExtention;
+        string timestamp = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+        string fileExtension = Path.GetExtension(filePath);
+        string fileName = Helper.ToFileName(_currentCategory.name) + "_" + timestamp + "_image" + fileExtension;
         // Copied into the local folder, which matches is_local = 1 set on the record below.
         string newFilePath = PackageManager.Instance.GetLocalCategoriesAssetsPath(fileName);
 

@@ -126,10 +126,10 @@ public class MultiMediaManager : MonoBehaviour
                     ? PackageManager.Instance.GetWordAssetsPath(_wordsPage.CurrentWord.image)
                     : PackageManager.Instance.GetLocalWordAssetsPath(_wordsPage.CurrentWord.image);
 
-                var letterSprite = Helper.LoadSprite(wordImagePath);
-                if (letterSprite != null)
+                var wordSprite = Helper.LoadSprite(wordImagePath);
+                if (wordSprite != null)
                 {
-                    _imageDisplay.sprite = letterSprite;
+                    _imageDisplay.sprite = wordSprite;
                     _imageDisplay.gameObject.SetActive(true);
                 }
                 else
