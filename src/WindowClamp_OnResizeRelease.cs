@@ -474,8 +474,8 @@ public class WindowClamp_OnResizeRelease : MonoBehaviour
 	struct MONITORINFO
 	{
 		/// <summary>
-		/// GetMonitorInfo requires this set to the struct size before the call, which line 330
-		/// does.
+		/// GetMonitorInfo requires this set to the struct size before the call, which
+		/// GetNearestWorkArea does.
 		/// </summary>
 		public int cbSize;
 		public RECT rcMonitor;
