@@ -184,11 +184,11 @@ public class AddWordController : MonoBehaviour
         CloseWindow(true, newWord);
     }
     
-    private string _word_contains_invalid_characters_key = "word_contains_invalid_characters";
+    private string _wordContainsInvalidCharactersKey = "word_contains_invalid_characters";
     
     private IEnumerator WarningTextRoutine()
     {
-        _feedbackText.text = DatabaseManager.Instance.GetLocalizedText(_word_contains_invalid_characters_key);
+        _feedbackText.text = DatabaseManager.Instance.GetLocalizedText(_wordContainsInvalidCharactersKey);
         
         _feedbackMessage.SetActive(true);
         
