@@ -313,7 +313,7 @@ public class CompleteTheWord : MonoBehaviour
 			return;
 		}
 
-		// Firs we need to see what the umber og missing caracters has the word, this is needed to put all the anderscores in place
+		// First we need to see what the number of missing characters of the word is, this is needed to put all the underscores in place
 		string word = _wordsPage.CurrentWord.name.ToLowerInvariant();
 		string wordTrimmed = string.Empty;
 
@@ -426,8 +426,8 @@ public class CompleteTheWord : MonoBehaviour
 	/// <summary>
 	/// Highlights or not an expected letter based on the modes:
 	/// If mode is Initial or Random only highlights _missingIndex.
-	/// If mode is AllLetters highlights _currentLetterIndex, which is thhe next index index that will be revealed/checked for a hidden character.
-	/// If mode is LetterByLetter highlights _currentLetterIndex, which is thhe next index index that will be revealed/checked for a hidden character. 
+	/// If mode is AllLetters highlights _currentLetterIndex, which is the next index that will be revealed/checked for a hidden character.
+	/// If mode is LetterByLetter highlights _currentLetterIndex, which is the next index that will be revealed/checked for a hidden character. 
 	/// </summary>
 	/// <param name="index"></param>
 	/// <returns></returns>
